@@ -362,7 +362,7 @@ namespace SOLNOTEC.Devices
 		internal void doControllerExtras(TwinklyController sender)
 		{
 			onConsole?.Invoke($"doControllerExtras({sender})");
-			foreach (SOLNOTECBaseDevice light in sender.getDevices()) doLightAdd(light);
+			foreach (SOLNOTECBaseDevice light in sender.GetUnreportedDevices()) doLightAdd(light);
 		}
 		#endregion
 

@@ -234,9 +234,9 @@ namespace SOLNOTEC.Devices
     }
 
     /// <summary>
-    /// AssignDebugCallback - Associates the console for debugging
+    /// setConsole - Associates the console for debugging
     /// </summary>
-    internal void AssignDebugCallback(Action<string> value)
+    internal void setConsole(Action<string> value)
     {
       // Assign callback
       consoleCallback = value;
@@ -284,7 +284,7 @@ namespace SOLNOTEC.Devices
     /// Updates our controller (when it's also needed to be changed) and
     /// so is everything attached to it.
     /// </summary>
-    internal void UpdateAddress(string mac, string address, int port)
+    internal void set(string mac, string address, int port)
     {
       // Debug
       consoleCallback?.Invoke(string.Format(ap.lb(-837164073), mac, address, port));
@@ -318,6 +318,28 @@ namespace SOLNOTEC.Devices
       // lower-cased so MACs compare exactly.
       return (value ?? string.Empty).Replace(ap.lb(-837164149), string.Empty).Replace(ap.lb(-837162185), string.Empty).Trim().ToLowerInvariant();
     }
+
+    /// <summary>
+    /// True when the cleaned name is this controller's MAC, false for an empty name
+    /// </summary>
+    internal bool hasKey(string name)
+    {
+      var mac = CleanMac(name);
+      return mac != string.Empty && mac == MAC;
+    }
+
+    /// <summary>
+    /// True when this controller is at the address and port
+    /// </summary>
+    internal bool hasEndpoint(string host, int port)
+    {
+      return host == Address && port == Port;
+    }
+
+    /// <summary>
+    /// The controller's end point as address:port
+    /// </summary>
+    public string endpoint { get => Address + ":" + Port; }
 
     /// <summary>
     /// This is controller handling wrapper around Making a API change
@@ -491,7 +513,7 @@ namespace SOLNOTEC.Devices
     /// <summary>
     /// Refresh the state of our controller and the things attached to it
     /// </summary>
-    internal bool RefreshController()
+    internal bool doConnect()
     {
       // Building our resultant content we will return to
       // the caller :)
@@ -556,7 +578,7 @@ namespace SOLNOTEC.Devices
       // MAC is stored.
       if (mac != string.Empty && MAC == string.Empty)
       {
-        if (Owner.aeo(this, mac))
+        if (Owner.doControllerEndpointChange(this, mac))
         {
           // Bad Controller... likely corruption
           return false;
@@ -571,7 +593,7 @@ namespace SOLNOTEC.Devices
         SetAvailability(false, refreshList);
 
         // Initiate an IP re-assignment.  Thread is paused while we perform it
-        Owner.aep(mac, Address, Port);
+        Owner.doControllerDiscoveryReply(mac, Address, Port);
 
         // Return failure, leaves this Ctrl as offline
         return false;
@@ -795,7 +817,7 @@ namespace SOLNOTEC.Devices
       // not added here because GetUnreportedDevices hands it out.
       var currentHex = Light.ToString();
       Light.Name = Name;
-      Light.ahe(mode, bit, tempJson, move);
+      Light.deviceState(mode, bit, tempJson, move);
       if (!isNewLight && Light.ToString() != currentHex) refreshList.Add(Light);
       return true;
     }
@@ -877,8 +899,8 @@ namespace SOLNOTEC.Devices
               bool update = (movie.isSaved != isAvailable) || updateTitle;
 
               // Assign Changes (index first)
-              if (isAvailable) movie.ahl(item.Key, item.Value);
-              movie.ahl(isAvailable);
+              if (isAvailable) movie.movieState(item.Key, item.Value);
+              movie.SetSaved(isAvailable);
               // A movie is available only while it is saved and the controller is online.
               movie.isAvailable = (isAvailable && isOnline);
               if (update) devices.Add(movie);
@@ -926,7 +948,7 @@ namespace SOLNOTEC.Devices
       // Only devices already handed out through GetUnreportedDevices are forwarded as updates.
       // Others wait to be picked up there.
       lock (devicesLock) isHandled = reportedDevices.Contains(device);
-      if (isHandled) Owner.aep(device);
+      if (isHandled) Owner.doLightUpdate(device);
     }
 
     /// <summary>
@@ -967,7 +989,7 @@ namespace SOLNOTEC.Devices
       consoleCallback?.Invoke(ap.lb(-837164968) + Address + ap.lb(-837162126) + (value ? ap.lb(-837164222) : ap.lb(-837164212)));
     }
 
-    internal bool SetMode(string value)
+    internal bool throughputModeSet(string value)
     {
       // Debug
       consoleCallback?.Invoke(ap.lb(-837164028) + Address + ap.lb(-837162126) + value);
@@ -981,7 +1003,7 @@ namespace SOLNOTEC.Devices
         }, out _, true));
     }
 
-    internal bool SetBrightness(long value)
+    internal bool throughputBrightness(long value)
     {
       // Debug
       consoleCallback?.Invoke(string.Format(ap.lb(-837163788), Address, value));
@@ -997,7 +1019,7 @@ namespace SOLNOTEC.Devices
         }, out _, true));
     }
 
-    internal bool SetColor(JObject json)
+    internal bool throughputState(JObject json)
     {
       // Debug
       consoleCallback?.Invoke(ap.lb(-837163888) + Address + ap.lb(-837162126) + json.ToString(Formatting.None));
@@ -1009,7 +1031,7 @@ namespace SOLNOTEC.Devices
     }
 
 
-    internal bool PlayMovie(TwinklyMovie movie)
+    internal bool movieSelect(TwinklyMovie movie)
     {
       // Debug
       consoleCallback?.Invoke(string.Format(ap.lb(-837163710), Address, movie));
@@ -1036,8 +1058,8 @@ namespace SOLNOTEC.Devices
               {
                 { ap.lb(-837163208), movie.Index }
               }, out _, true)) &&
-            SetMode(ap.lb(-837163187)));
-          if (success) light?.ahf(movie.Index);
+            throughputModeSet(ap.lb(-837163187)));
+          if (success) light?.movieState(movie.Index);
 
           // The light is reported only if its text form changed.
           refresh = (light != null && light.ToString() != currentHex);
@@ -1052,12 +1074,12 @@ namespace SOLNOTEC.Devices
       if (refresh) UpdateDevice(Light);
 
       // Request a refresh if we need to
-      if (!success) RequestRefresh();
+      if (!success) throughputFail();
 
       return success;
     }
 
-    internal void RequestRefresh()
+    internal void throughputFail()
     {
       // Debug
       consoleCallback?.Invoke(ap.lb(-837163537) + Address);
@@ -1069,7 +1091,7 @@ namespace SOLNOTEC.Devices
     /// Scans our available movies to determine if we support 
     /// movies set for this controller
     /// </summary>
-    internal bool HasSavedMovies()
+    internal bool hasSessions()
     {
       lock (devicesLock) return movieList.Any(x => x.isSaved);
     }

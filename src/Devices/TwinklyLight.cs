@@ -227,7 +227,7 @@ namespace SOLNOTEC.Devices
 			Boolean ok;
 			// Local state and the send happen under the controller lock so concurrent commands
 			// don't interleave. The failure report runs after the lock is released.
-			lock (Controller.controlLock)
+			lock (Controller.syncRoot)
 			{
 				ok = throughputRestore();
 			}
@@ -245,7 +245,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("setOff: " + ID);
 
 			Boolean ok;
-			lock (Controller.controlLock)
+			lock (Controller.syncRoot)
 			{
 				// Local state goes to off before the send and stays off even when the send fails.
 				isOn = false;
@@ -301,7 +301,7 @@ namespace SOLNOTEC.Devices
 			}
 
 			Boolean ok;
-			lock (Controller.controlLock)
+			lock (Controller.syncRoot)
 			{
 				I = dimmer;
 				ok = throughputLevel();
@@ -467,7 +467,7 @@ namespace SOLNOTEC.Devices
 				return;
 			}
 
-			lock (Controller.controlLock)
+			lock (Controller.syncRoot)
 			{
 				Mode = BaseClass.SOLNOTECLightMode.hsv;
 				H = h;

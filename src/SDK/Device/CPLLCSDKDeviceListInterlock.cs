@@ -15,10 +15,10 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected override SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{this.bbw().Name}: Interlock List: {item} with size {number}");
+            onConsole?.Invoke($"{Device.Name}: Interlock List: {item} with size {number}");
             return new SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock(
-                this.esb(),
-                this.esc().coverType,
+                Owner,
+                Device.coverType,
                 100,
                 item,
                 number);
@@ -34,7 +34,7 @@ namespace SOLNOTEC.SDK.Device
         {
             // The request is logged even when no interlock list exists, in which case the mode
             // change is skipped.
-            onConsole?.Invoke($"{this.bbw().Name}: Set Interlock List Mode: {mode}");
+            onConsole?.Invoke($"{Device.Name}: Set Interlock List Mode: {mode}");
             (_list as SOLNOTEC.SDK.Extension.CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }

@@ -94,18 +94,24 @@ namespace SOLNOTEC.Tests
 		}
 
 		[Fact]
-		public void The_alsoOn_gate_is_read_at_start_and_a_throwing_gate_is_off()
+		public void The_alsoOn_gate_is_read_at_start_and_every_30_seconds_and_a_throwing_gate_is_off()
 		{
 			using (var debug = Switch(false, () => true))
 			{
 				debug.Start();
 				Assert.True(debug.isOn);
 			}
-			using (var debug = Switch(false, () => throw new InvalidOperationException("gate")))
+			var throwing = true;
+			using (var debug = Switch(false, () => throwing ? throw new InvalidOperationException("gate") : true))
 			{
 				debug.Start();
 				Assert.False(debug.isOn);
 				Assert.Equal(new[] { "Exception during alsoOn: gate" }, exceptions);
+
+				throwing = false;
+				Thread.Sleep(25000);
+				Assert.False(debug.isOn);
+				WaitFor(() => debug.isOn);
 			}
 		}
 

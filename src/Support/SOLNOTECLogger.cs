@@ -21,9 +21,17 @@ namespace SOLNOTEC.Support
 		// lock object
 		private readonly Object _lock = new Object();
 
-		// starts logging
+		// starts logging, with the log folder made when missing
 		public void Start()
 		{
+			try
+			{
+				SOLNOTECFile.EnsureDirectory(folder);
+			}
+			catch (Exception ex)
+			{
+				displayMessage?.Invoke("log folder: " + ex.Message);
+			}
 			_Started = true;
 		}
 
@@ -44,7 +52,6 @@ namespace SOLNOTEC.Support
 			{
 				lock (_lock)
 				{
-					SOLNOTECFile.EnsureDirectory(folder);
 					File.AppendAllText(Path.Combine(folder, fileName), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}{Environment.NewLine}");
 				}
 			}

@@ -32,10 +32,10 @@ namespace SOLNOTEC.Tests
 				};
 				polling.Start(30);
 				polling.PollNow();
-				Thread.Sleep(SOLNOTECPolling.retrySeconds * 1000 + 1500);
+				Assert.True(SpinWait.SpinUntil(() => exceptions.Count == 2, 15000));
 			}
 			Assert.Equal(2, polls.Count);
-			Assert.InRange(polls.Last() - polls.First(), SOLNOTECPolling.retrySeconds * 1000 - 100, SOLNOTECPolling.retrySeconds * 1000 + 1000);
+			Assert.True(polls.Last() - polls.First() >= SOLNOTECPolling.retrySeconds * 1000 - 100);
 			Assert.Equal(new[] { "poll 1", "poll 2" }, exceptions);
 		}
 

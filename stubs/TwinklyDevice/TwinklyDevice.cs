@@ -58,7 +58,7 @@ namespace TwinklyDevice
 					}
 				}
 			}
-			catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
+			catch (Exception)
 			{
 			}
 		}

@@ -90,6 +90,8 @@ namespace SOLNOTEC.Tests
 				WaitFor(() => !debug.isOn);
 				Assert.Equal(new[] { true, false }, changes);
 				Assert.Contains("Twinkly - 5.0.0: debug switch is off", console.ToString());
+				debug.Log("logged while off");
+				Assert.DoesNotContain("logged while off", console.ToString());
 			}
 		}
 

@@ -283,8 +283,8 @@ namespace SOLNOTEC.Devices
 		}
 
 		/// <summary>
-		/// Removes a controller from the list and passes it the new name,
-		/// primarily for cases when a controller has a new address.
+		/// Removes the source from the list and passes its address to the listed controller
+		/// with that name, primarily for cases when a controller has a new address.
 		/// </summary>
 		/// <param name="source"></param>
 		/// <param name="name"></param>
@@ -295,8 +295,8 @@ namespace SOLNOTEC.Devices
 			TwinklyController remove;
 			lock (discoveryLock)
 			{
-				remove = controllers.FirstOrDefault(c => c == source);
-				// Returns false when source is no longer in the list.
+				remove = controllers.FirstOrDefault(c => c != source && c.hasKey(name));
+				// Returns false when no other listed controller has that name.
 				if (remove == null) return false;
 				controllers.Remove(source);
 			}

@@ -1101,9 +1101,9 @@ namespace SOLNOTEC.Devices
     /// </summary>
     private bool IsNewMovie(KeyValuePair<string, KeyValuePair<int, string>> item)
     {
-      // An item counts as new unless an existing movie matches both its index and its name,
-      // ignoring case.
-      return movieList.All(x => x.Index != item.Value.Key || x.Name.ToLowerInvariant() != item.Key.ToLowerInvariant());
+      // An item counts as new unless an existing movie has its key, ignoring case. A known key
+      // with a new index is updated in place by ProcessMovies.
+      return movieList.All(x => x.Key.ToLowerInvariant() != item.Key.ToLowerInvariant());
     }
 
     /// <summary>

@@ -238,10 +238,14 @@ namespace SOLNOTEC.License
 				CrestronConsole.PrintLine(_Module + " - " + driverVersion + ": debug switch is " + (state ? "on" : "off"));
 
 				SetOn(state);
-				// Turning off leaves the logger running; only Dispose stops it.
+				// Turning off stops the logger; turning on starts it again.
 				if (state)
 				{
 					StartLogger();
+				}
+				else
+				{
+					Logger.Stop();
 				}
 			}
 

@@ -261,11 +261,12 @@ namespace SOLNOTEC.Devices
 					foundController.setConsole(onConsole);
 					controllers.Add(foundController);
 					// A new controller already holds name, host and port from its constructor, so
-					// set() is only for existing ones. It runs after discoveryLock is released.
+					// UpdateAddress() is only for existing ones. It runs after discoveryLock is
+					// released.
 					return;
 				}
 			}
-			foundController.set(name, host, port);
+			foundController.UpdateAddress(name, host, port);
 		}
 
 		/// <summary>
@@ -300,7 +301,7 @@ namespace SOLNOTEC.Devices
 				if (remove == null) return false;
 				controllers.Remove(source);
 			}
-			remove.set(name, source.Address, source.Port);
+			remove.UpdateAddress(name, source.Address, source.Port);
 			source.Dispose();
 			return true;
 		}

@@ -284,7 +284,7 @@ namespace SOLNOTEC.Devices
     /// Updates our controller (when it's also needed to be changed) and
     /// so is everything attached to it.
     /// </summary>
-    internal void set(string mac, string address, int port)
+    internal void UpdateAddress(string mac, string address, int port)
     {
       // Debug
       consoleCallback?.Invoke(string.Format(ap.lb(-837164073), mac, address, port));
@@ -1074,12 +1074,12 @@ namespace SOLNOTEC.Devices
       if (refresh) UpdateDevice(Light);
 
       // Request a refresh if we need to
-      if (!success) throughputFail();
+      if (!success) RequestRefresh();
 
       return success;
     }
 
-    internal void throughputFail()
+    internal void RequestRefresh()
     {
       // Debug
       consoleCallback?.Invoke(ap.lb(-837163537) + Address);
@@ -1091,7 +1091,7 @@ namespace SOLNOTEC.Devices
     /// Scans our available movies to determine if we support 
     /// movies set for this controller
     /// </summary>
-    internal bool hasSessions()
+    internal bool HasSavedMovies()
     {
       lock (devicesLock) return movieList.Any(x => x.isSaved);
     }

@@ -233,7 +233,7 @@ namespace SOLNOTEC.Devices
 			}
 			if (!ok)
 			{
-				Controller.throughputFail();
+				Controller.RequestRefresh();
 			}
 		}
 
@@ -256,7 +256,7 @@ namespace SOLNOTEC.Devices
 			}
 			if (!ok)
 			{
-				Controller.throughputFail();
+				Controller.RequestRefresh();
 			}
 		}
 
@@ -308,7 +308,7 @@ namespace SOLNOTEC.Devices
 			}
 			if (!ok)
 			{
-				Controller.throughputFail();
+				Controller.RequestRefresh();
 			}
 		}
 
@@ -384,9 +384,9 @@ namespace SOLNOTEC.Devices
 			String state = _LogicalMode;
 			if (state == String.Empty)
 			{
-				// With no remembered mode, the default is movie when sessions exist or the light
+				// With no remembered mode, the default is movie when saved movies exist or the light
 				// has no color, otherwise rt.
-				state = (Controller.hasSessions() || !Controller.hasColor) ? "movie" : "rt";
+				state = (Controller.HasSavedMovies() || !Controller.hasColor) ? "movie" : "rt";
 			}
 
 			isOn = true;
@@ -454,9 +454,9 @@ namespace SOLNOTEC.Devices
 			Double i = I;
 
 			Boolean ok;
-			// A white or unchanged request only counts as such once a mode is known or sessions
+			// A white or unchanged request only counts as such once a mode is known or saved movies
 			// exist.
-			Boolean whiteRequest = _LogicalMode != String.Empty || Controller.hasSessions();
+			Boolean whiteRequest = _LogicalMode != String.Empty || Controller.HasSavedMovies();
 			// An H and S within 0.005 of the last color read or sent count as unchanged.
 			Boolean freshRead = _LogicalH >= 0 && Math.Abs(h - _LogicalH) < 0.005 && Math.Abs(s - _LogicalS) < 0.005;
 
@@ -544,7 +544,7 @@ namespace SOLNOTEC.Devices
 			}
 			if (!ok)
 			{
-				Controller.throughputFail();
+				Controller.RequestRefresh();
 			}
 		}
 

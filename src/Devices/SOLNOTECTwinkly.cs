@@ -293,15 +293,15 @@ namespace SOLNOTEC.Devices
 		internal bool doControllerEndpointChange(TwinklyController source, string name)
 		{
 			onConsole?.Invoke($"{source}, {name}");
-			TwinklyController remove;
+			TwinklyController listed;
 			lock (discoveryLock)
 			{
-				remove = controllers.FirstOrDefault(c => c != source && c.hasKey(name));
+				listed = controllers.FirstOrDefault(c => c != source && c.hasKey(name));
 				// Returns false when no other listed controller has that name.
-				if (remove == null) return false;
+				if (listed == null) return false;
 				controllers.Remove(source);
 			}
-			remove.UpdateAddress(name, source.Address, source.Port);
+			listed.UpdateAddress(name, source.Address, source.Port);
 			source.Dispose();
 			return true;
 		}

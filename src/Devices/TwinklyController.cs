@@ -249,7 +249,7 @@ namespace SOLNOTEC.Devices
       if (light != null) light.onConsole = value;
 
       // Assign callback to movies
-      foreach (var baseClassMovie in Movies) baseClassMovie.onConsole = value;
+      foreach (var movie in Movies) movie.onConsole = value;
     }
 
     /// <summary>
@@ -347,9 +347,9 @@ namespace SOLNOTEC.Devices
     /// to detect when the communication is lost and allows us to 
     /// classify it appropriately as off line
     /// </summary>
-    private string SendRequest(string ctrlName, string url, string content, out int status)
+    private string SendRequest(string requestName, string url, string content, out int status)
     {
-      consoleCallback?.Invoke(ap.lb(-837164157) + ctrlName + ap.lb(-837162126) + Address + ap.lb(-837162126) + url + ap.lb(-837162126) + content);
+      consoleCallback?.Invoke(ap.lb(-837164157) + requestName + ap.lb(-837162126) + Address + ap.lb(-837162126) + url + ap.lb(-837162126) + content);
 
       var http = httpClient;
       if (http == null)
@@ -366,11 +366,11 @@ namespace SOLNOTEC.Devices
 
       if (status != 0)
       {
-        consoleCallback?.Invoke(string.Format(ap.lb(-837164959), ctrlName, Address, status, response));
+        consoleCallback?.Invoke(string.Format(ap.lb(-837164959), requestName, Address, status, response));
       }
       else
       {
-        consoleCallback?.Invoke(ap.lb(-837164968) + ctrlName + ap.lb(-837162126) + Address + ap.lb(-837165021) + http.NoAnswerReason);
+        consoleCallback?.Invoke(ap.lb(-837164968) + requestName + ap.lb(-837162126) + Address + ap.lb(-837165021) + http.NoAnswerReason);
       }
 
       // And return our response
@@ -400,9 +400,7 @@ namespace SOLNOTEC.Devices
       // challenge is made on every login.
       var challenge = System.Convert.ToBase64String(Guid.NewGuid().ToByteArray().Concat(Guid.NewGuid().ToByteArray()).ToArray());
       var tok = ParseJson(SendRequest(ap.lb(-837164828), ap.lb(-837164828), new JObject { { ap.lb(-837164808), challenge } }.ToString(Formatting.None), out status));
-      var authToken = tok?.Value<string>(ap.lb(-837164856));
-      if (authToken == null) authToken = string.Empty;
-      var token = authToken;
+      var token = tok?.Value<string>(ap.lb(-837164856)) ?? string.Empty;
 
       if (token == string.Empty)
       {
@@ -443,10 +441,10 @@ namespace SOLNOTEC.Devices
     /// A wrapper around SendRequest() that handles json return objects for us to
     /// attempt to auto-login when a 401 is returned.
     /// </summary>
-    private JObject SendJson(string ctrlName, string url, JObject content, out int status, bool autoLogin)
+    private JObject SendJson(string requestName, string url, JObject content, out int status, bool autoLogin)
     {
       // Debug
-      consoleCallback?.Invoke(ap.lb(-837164691) + ctrlName + ap.lb(-837162126) + Address + ap.lb(-837162126) + url);
+      consoleCallback?.Invoke(ap.lb(-837164691) + requestName + ap.lb(-837162126) + Address + ap.lb(-837162126) + url);
 
       status = 0; // initialize
 
@@ -460,17 +458,17 @@ namespace SOLNOTEC.Devices
       if (autoLogin && Token == string.Empty && !Login(out status)) return null;
 
       var strContent = (content == null ? null : content.ToString(Formatting.None));
-      var response = SendRequest(ctrlName, url, strContent, out status);
+      var response = SendRequest(requestName, url, strContent, out status);
       // Only one retry follows a 401. If the retried request fails too, its result goes back to
       // the caller, so this never loops.
       if (autoLogin && status == 401)
       {
         // Enforce our login
-        consoleCallback?.Invoke(ap.lb(-837164968) + ctrlName + ap.lb(-837162126) + Address + ap.lb(-837164685));
+        consoleCallback?.Invoke(ap.lb(-837164968) + requestName + ap.lb(-837162126) + Address + ap.lb(-837164685));
         if (!Login(out status)) return null;
 
         // Re-attempt with new token
-        response = SendRequest(ctrlName, url, strContent, out status);
+        response = SendRequest(requestName, url, strContent, out status);
       }
 
       // Re-analyze our response
@@ -557,8 +555,7 @@ namespace SOLNOTEC.Devices
       }
 
       int status;
-      JObject json;
-      json = SendJson(ap.lb(-837164624), ap.lb(-837164624), null, out status, false);
+      JObject json = SendJson(ap.lb(-837164624), ap.lb(-837164624), null, out status, false);
       if (status == 0)
       {
         SetAvailability(false, refreshList);
@@ -604,11 +601,11 @@ namespace SOLNOTEC.Devices
       // Realistically, once we've got a MAC, everything else probably
       // falls into place really easy from here.  Let's break down
       // the data and extract more from it
-      var baseClassName = (json.Value<string>(ap.lb(-837163441)) ?? string.Empty).Trim();
+      var reportedName = (json.Value<string>(ap.lb(-837163441)) ?? string.Empty).Trim();
       // With no name from the controller, the prefix is followed by the last four MAC digits in
       // upper case. For example, "a1b2c3d4e5f6" gives "E5F6". A MAC shorter than four characters
       // falls back to the address.
-      SetName(baseClassName != string.Empty ? baseClassName : ap.lb(-837164373) + (MAC.Length < 4 ? Address : MAC.Substring(MAC.Length - 4).ToUpperInvariant()));
+      SetName(reportedName != string.Empty ? reportedName : ap.lb(-837164373) + (MAC.Length < 4 ? Address : MAC.Substring(MAC.Length - 4).ToUpperInvariant()));
       // A missing field keeps the value already held, so a partial reply never blanks known
       // details.
       SetProductCode(json.Value<string>(ap.lb(-837163431)) ?? ProductCode);
@@ -632,8 +629,8 @@ namespace SOLNOTEC.Devices
 
       // Our Light (updates to it can reside here)
       string mode = null;
-      long? bit = null;
-      JObject tempJson = null;
+      long? brightness = null;
+      JObject color = null;
 
       if (!skipLedMode)
       {
@@ -659,13 +656,13 @@ namespace SOLNOTEC.Devices
         if (IsOk(jMode))
         {
           mode = (jMode[ap.lb(-837163273)] as JObject)?.Value<string>(ap.lb(-837163324));
-          tempJson = jMode[ap.lb(-837163303)] as JObject;
+          color = jMode[ap.lb(-837163303)] as JObject;
 
           var jMovieInfo = jMode[ap.lb(-837163347)] as JArray;
           // Brightness is taken from the first entry that holds an object under that key. Any
           // later entries are ignored.
           var tempMovie = jMovieInfo?.OfType<JObject>().FirstOrDefault(x => x[ap.lb(-837163357)] is JObject);
-          bit = getBrightness(tempMovie?[ap.lb(-837163357)] as JObject);
+          brightness = getBrightness(tempMovie?[ap.lb(-837163357)] as JObject);
         }
       }
       // This fallback runs when the combined request is skipped or gave no mode. A non-OK reply
@@ -691,7 +688,7 @@ namespace SOLNOTEC.Devices
       // Our brightness (this portion is handled differently because we could
       // have received a valid value in our jMode request we passed in
       // earlier
-      if (!bit.HasValue && !skipBrightness)
+      if (!brightness.HasValue && !skipBrightness)
       {
         // a 'null' value indicates failure
         var jBrightness = SendJson(ap.lb(-837164328), ap.lb(-837163385), null, out status, true);
@@ -710,7 +707,7 @@ namespace SOLNOTEC.Devices
         }
         if (IsOk(jBrightness))
         {
-          bit = getBrightness(jBrightness);
+          brightness = getBrightness(jBrightness);
         }
 
         // A failed read that is not a 404 blocks creation of a new light. An existing light is
@@ -723,7 +720,7 @@ namespace SOLNOTEC.Devices
       }
 
       // Handle our color mixing scenario
-      if (tempJson == null && !skipColor)
+      if (color == null && !skipColor)
       {
         // a 'null' value indicates failure
         var jColor = SendJson(ap.lb(-837163303), ap.lb(-837163154), null, out status, true);
@@ -742,7 +739,7 @@ namespace SOLNOTEC.Devices
         }
         if (IsOk(jColor))
         {
-          tempJson = jColor;
+          color = jColor;
         }
 
         if (jColor == null && status != 404)
@@ -753,7 +750,7 @@ namespace SOLNOTEC.Devices
       }
 
       // Check for Movies
-      long? move = null;
+      long? movie = null;
       // Movie requests never mark the controller offline, even on status 0. Without a MAC, movie
       // data is not processed.
       if (!skipMovies)
@@ -777,7 +774,7 @@ namespace SOLNOTEC.Devices
             var jMovieMode = SendJson(ap.lb(-837163199), ap.lb(-837163219), null, out status, true);
             if (IsOk(jMovieMode))
             {
-              move = (long?)jMovieMode[ap.lb(-837163208)];
+              movie = (long?)jMovieMode[ap.lb(-837163208)];
             }
           }
         }
@@ -801,10 +798,10 @@ namespace SOLNOTEC.Devices
       if (isNewLight)
       {
         // Store Brightness State
-        SetHasBrightness(bit.HasValue);
+        SetHasBrightness(brightness.HasValue);
 
         // Store Color State (only RGBW allows for white channel tweaking right now)
-        SetHasColor(tempJson != null && (LedProfile == ap.lb(-837163213) || LedProfile == ap.lb(-837164360)));
+        SetHasColor(color != null && (LedProfile == ap.lb(-837163213) || LedProfile == ap.lb(-837164360)));
 
         SetLight(new TwinklyLight(this)
         {
@@ -815,10 +812,10 @@ namespace SOLNOTEC.Devices
 
       // The text form is captured before the update so a change can be detected. A new light is
       // not added here because GetUnreportedDevices hands it out.
-      var currentHex = Light.ToString();
+      var currentText = Light.ToString();
       Light.Name = Name;
-      Light.deviceState(mode, bit, tempJson, move);
-      if (!isNewLight && Light.ToString() != currentHex) refreshList.Add(Light);
+      Light.deviceState(mode, brightness, color, movie);
+      if (!isNewLight && Light.ToString() != currentText) refreshList.Add(Light);
       return true;
     }
 
@@ -863,9 +860,9 @@ namespace SOLNOTEC.Devices
           var label = (jMovie.Value<string>(ap.lb(-837163053)) ?? string.Empty).Trim();
           // The key is the trimmed, lower-cased name, or one formatted from the id when the name
           // is blank. When two entries share a key, the last one wins.
-          var ctrlName = (name != string.Empty ? name : string.Format(ap.lb(-837163100), enumeration));
+          var key = (name != string.Empty ? name : string.Format(ap.lb(-837163100), enumeration));
 
-          refresh[ctrlName] = new KeyValuePair<int, string>((int)enumeration.Value, label);
+          refresh[key] = new KeyValuePair<int, string>((int)enumeration.Value, label);
         }
 
         // Thread Lock
@@ -1043,10 +1040,10 @@ namespace SOLNOTEC.Devices
       {
         lock (syncRoot)
         {
-          // A Raw Hex value allows us to peak at changes later on
+          // The text form allows us to peek at changes later on
           // and determine if something really changed or not
           var light = Light;
-          var currentHex = (light == null ? null : light.ToString());
+          var currentText = (light == null ? null : light.ToString());
 
           // The movie is selected before the mode is switched. && skips the mode change if the
           // selection fails.
@@ -1062,7 +1059,7 @@ namespace SOLNOTEC.Devices
           if (success) light?.movieState(movie.Index);
 
           // The light is reported only if its text form changed.
-          refresh = (light != null && light.ToString() != currentHex);
+          refresh = (light != null && light.ToString() != currentText);
         }
       }
       catch (Exception e)

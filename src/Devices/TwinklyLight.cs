@@ -162,15 +162,10 @@ namespace SOLNOTEC.Devices
 				{
 					return;
 				}
-				Int16 R = deviceColorProperty(color, "r");
-				Int16 G = deviceColorProperty(color, "g");
-				Int16 B = deviceColorProperty(color, "b");
-				Int16 W = deviceColorProperty(color, "w");
-
-				this.R = R;
-				this.G = G;
-				this.B = B;
-				this.W = W;
+				R = deviceColorProperty(color, "r");
+				G = deviceColorProperty(color, "g");
+				B = deviceColorProperty(color, "b");
+				W = deviceColorProperty(color, "w");
 				// A white-only color sets saturation to 0 and keeps the hue. All channels zero
 				// leaves H and S unchanged.
 				if (R + G + B == 0 && W > 0)
